@@ -111,6 +111,8 @@ namespace basick
                         return 1;
                     }
                     gotProg = true;
+                    // With -c, "-o name" may follow the program, as the usage shows.
+                    if (compile && i + 2 < args.Length && args[i + 1] == "-o") outFile = args[i + 2];
                     // The break leaves i on the file name's index.
                     break;
                 }
