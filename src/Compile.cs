@@ -1207,6 +1207,7 @@ namespace basick
          lex.GetToken();
          symbolexists(name);
          if (lookupsymbolSymType(name) != SymType.Array) error("array type expected " + lex.token.Item2);
+         NeedToken(",");
          int count;
          ExpType type = lookupsymbolExpType(name);
          // For an array the symbol's data is its dimension count, and each "name%i" entry holds
