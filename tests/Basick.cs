@@ -14,7 +14,7 @@ namespace basick.Tests
 
         public static Result Mono(string stdin, params string[] args) => Start("mono", stdin, args);
 
-        public static Result Run(params string[] args) => Start("mono", null, Prepend(Exe, args));
+        public static Result Run(params string[] args) => Start("mono", null, [Exe, .. args]);
 
         public static Result Start(string file, string stdin, params string[] args)
         {
@@ -29,13 +29,6 @@ namespace basick.Tests
             return new Result(o.Replace("\r\n", "\n"), err.Result.Replace("\r\n", "\n"), p.ExitCode);
         }
 
-        public static string[] Prepend(string first, string[] rest)
-        {
-            var all = new string[rest.Length + 1];
-            all[0] = first; rest.CopyTo(all, 1);
-            return all;
-        }
-
         /// <summary>A folder of its own for each test run, holding the programs and the .exe files written.</summary>
         public static readonly string Temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "basick-tests-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -47,14 +40,14 @@ namespace basick.Tests
         }
 
         /// <summary>Runs a program with the interpreter and as a compiled .exe; both must print the same and end alike.</summary>
-        public static Result Both(string source, string stdin = null)
+        public static Result Both(string source)
         {
             string name = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string src = Write(name + ".bsk", source);
-            Result i = Mono(stdin, Exe, "-v-", src);
+            Result i = Run("-v-", src);
             Result c = Run("-v-", "-c", src);
             Xunit.Assert.Equal(0, c.Code);
-            Result e = Mono(stdin, Path.Combine(Temp, name + ".exe"));
+            Result e = Mono(null, Path.Combine(Temp, name + ".exe"));
             Xunit.Assert.Equal(i, e);
             return i;
         }
