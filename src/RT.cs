@@ -252,8 +252,8 @@ namespace basick
 
         public static void Delay(double ms)
         {
-            // Fractions of a millisecond are truncated.
-            Thread.Sleep((int)ms);
+            // Fractions of a millisecond are truncated; a negative time does not wait.
+            Thread.Sleep((int)Math.Max(ms, 0));
         }
 
         private static Graphics graphics()
