@@ -2370,7 +2370,7 @@ namespace basick
                   lex.GetToken();
                   incr(op);
                }
-               else if (lex.token.Item2.Length > 1 && lex.token.Item2 != "==" && lex.token.Item2[1] == '=')
+               else if (assignops.ContainsKey(lex.token.Item2))
                {
                   string op = lex.token.Item2;
                   lex.GetToken();

@@ -33,6 +33,9 @@ println j
             Assert.Equal(new Result("a\n", "", 7), Both("println \"a\"\nexit 7\nprintln \"b\"\n"));
 
         [Fact]
+        public void DelayBelowZeroGoesOn() => Prints("a\nb\n", "println \"a\"\ndelay 10 - 15\nprintln \"b\"\n");
+
+        [Fact]
         public void GotoGosubAndIfElse() => Prints("in\nback\nyes\nb\n", @"
 gosub sub
 println ""back""
@@ -100,6 +103,7 @@ println str$(1.5), val("" 2.5 ""), val(""12abc""), int(-2.5), sqrt(16)
             Fails("ERROR 1: 6 items expected in read statement", "dim m(2,3); read m, 1, 2");
             Fails("ERROR 1: Unterminated string", "println \"abc");
             Fails("ERROR 1: local only works inside a def", "local x");
+            Fails("ERROR 1: = expected", "x = 1; x <= 5");
         }
     }
 }
