@@ -656,13 +656,15 @@ namespace basick
             // writes.
             for (int i = f.entry; i < f.end; i++)
                 if (isJump(code[i].op)) return true;
-            // Scans in order, so the first load, or the first address-taking of the slot, decides
-            // the answer.
+            // Scans in order, so the first load or ADDNUM, or the first address-taking of the slot,
+            // decides the answer.
             Op load = isStr ? Op.LoadStr : Op.LoadNum;
             for (int i = f.entry; i < f.end; i++)
             {
                 Instr c = code[i];
                 if (c.op == load && c.a == slot) return true;
+                // ADDNUM, from the cheap pass, reads the slot it adds to.
+                if (!isStr && c.op == Op.AddNum && c.a == slot) return true;
                 // Address of the slot: walk to the store that consumes it.
                 if (c.op == Op.AddrVar && c.a == slot && isStr == StoreIsString(f, i))
                 {
