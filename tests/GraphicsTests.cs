@@ -10,7 +10,7 @@ namespace basick.Tests
         public void DrawsOnTheXDisplay()
         {
             string src = Write("draw.bsk", "color 4\nline 10, 10, 200, 150\ncolor 2\nrectangle 50, 60, 100, 40\ncolor 6\nfor x = 20 to 120 step 10 plot x, 200\ndelay 3000\n");
-            Result r = Start("xvfb-run", null, "-a", "sh", "-c",
+            Result r = Start("xvfb-run", null, "-a", "-s", "-noreset -screen 0 1280x1024x24", "sh", "-c",
                 "mono \"$0\" -v- \"$1\" & sleep 2; xwd -root -silent | convert xwd:- shot.png; wait", Exe, src);
             Assert.Equal(new Result("", "", 0), r);
             string pixels = Start("convert", null, "shot.png", "-format",
