@@ -9,8 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using R = basick.RT;
 
 namespace basick
 {
@@ -168,8 +166,8 @@ namespace basick
 
         private static bool isNumBinary(Op op)
         {
-            // The arithmetic and bitwise operators are the eleven opcodes from Add on.
-            if (op >= Op.Add && op <= Op.Add + 10) return true;
+            // The arithmetic and bitwise operators are the opcodes from Add to BitXor.
+            if (op >= Op.Add && op <= Op.BitXor) return true;
             return isNumCompare(op);
         }
 
@@ -302,11 +300,11 @@ namespace basick
                     else if ((b.op == Op.Neg || b.op == Op.BitNot) && free(tg, i, 2))
                     {
                         // Neg is computed directly, while BitNot goes through the runtime's
-                        // R.BitNot; an exception from it cancels the fold.
+                        // RT.BitNot; an exception from it cancels the fold.
                         double r = b.op == Op.Neg ? -a.num : 0;
                         bool good = true;
                         if (b.op == Op.BitNot)
-                            try { r = R.BitNot(a.num); } catch (Exception) { good = false; }
+                            try { r = RT.BitNot(a.num); } catch (Exception) { good = false; }
                         if (good && finite(r))
                         {
                             code[i] = num(r, a.line);
@@ -442,11 +440,11 @@ namespace basick
                 {
                     // ADDRVAR n; PUSHNUM k; STOREOP +|- -> ADDNUM n, +/-k.
                     if (i + 2 < n && free(tg, i, 3) && code[i + 1].op == Op.PushNum
-                        && code[i + 2].op == Op.StoreOp && (code[i + 2].b == 14 || code[i + 2].b == 15))
+                        && code[i + 2].op == Op.StoreOp && (code[i + 2].b == (int)Op.Add || code[i + 2].b == (int)Op.Sub))
                     {
-                        // An operand of 15 negates k, so ADDNUM always adds its num. For example,
-                        // PUSHNUM 3 with 15 gives ADDNUM n, -3.
-                        double v = code[i + 2].b == 15 ? -code[i + 1].num : code[i + 1].num;
+                        // Sub negates k, so ADDNUM always adds its num. For example, PUSHNUM 3
+                        // with Sub gives ADDNUM n, -3.
+                        double v = code[i + 2].b == (int)Op.Sub ? -code[i + 1].num : code[i + 1].num;
                         // Object initializer: b and str keep their defaults.
                         code[i] = new Instr { op = Op.AddNum, a = a.a, num = v, line = a.line };
                         del[i + 1] = del[i + 2] = true; any = true; i += 2;
