@@ -217,9 +217,7 @@ namespace basick
          // Single-module assembly whose module file is the output file itself.
          ModuleBuilder mb = ab.DefineDynamicModule(name, file);
          TypeBuilder tb = mb.DefineType("BasickProgram", TypeAttributes.Public);
-         // FamANDAssem and Family together give the bit value of Public (2 | 4 = 6), so these are
-         // public static fields.
-         const FieldAttributes fa = FieldAttributes.FamANDAssem | FieldAttributes.Family | FieldAttributes.Static;
+         const FieldAttributes fa = FieldAttributes.Public | FieldAttributes.Static;
 
          gNum = new Slot[img.numvars.Count];
          // Every symbol-table variable gets a field, including def locals under their mangled
@@ -243,14 +241,12 @@ namespace basick
             // Parameter types come from paramStr, which link filled from the $ suffix of each
             // parameter.
             for (int i = 0; i < ps.Length; i++) ps[i] = f.paramStr[i] ? typeof(string) : typeof(double);
-            // Same attribute combination as the fields, which is the value of
-            // MethodAttributes.Public.
-            fmeth[k] = tb.DefineMethod("def_" + f.name, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static,
+            fmeth[k] = tb.DefineMethod("def_" + f.name, MethodAttributes.Public | MethodAttributes.Static,
                   retType(f.ret), ps);
          }
          // Main returns int, so its return value becomes the process exit code; its string[]
          // argument is passed to RT.Init at start-up.
-         MethodBuilder main = tb.DefineMethod("Main", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, typeof(int), new Type[] { typeof(string[]) });
+         MethodBuilder main = tb.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(int), new Type[] { typeof(string[]) });
          IL mainIl = new IL(main.GetILGenerator(), listing, "public static int32 Main(string[] args)", true);
          // Main's body is the whole image minus the def bodies; fi == -1 selects that mode in
          // emitMethod.
