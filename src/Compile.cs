@@ -603,7 +603,7 @@ namespace basick
       }
 
       /// <summary>
-      /// All optimizations by default; Run skips the Optimizer entirely when this is 0.
+      /// All optimizations by default; Run skips the Optimizer entirely when this is None.
       /// </summary>
       public OptFlags optFlags = OptFlags.All;
       /// <summary>
@@ -1173,7 +1173,7 @@ namespace basick
          fixup();
          // Math.Max keeps the args$ size from going negative when used exceeds argv.Length.
          Image img = link(Math.Max(0, argv.Length - used));
-         if (optFlags != 0) new Optimizer(img, optFlags).Run();
+         if (optFlags != OptFlags.None) new Optimizer(img, optFlags).Run();
          // Bit 1 of para prints the image listing instead of running it; when compiling, the same
          // bit asks emitExe for the IL listing.
          if ((para & 1) == 1 && !compile)
@@ -1287,8 +1287,7 @@ namespace basick
             {
                if (level == UNARY)
                {
-                  i = 0;
-                  for (; i < unary_operators.Length; i++)
+                  for (i = 0; i < unary_operators.Length; i++)
                   {
                      if (lex.token.Item2 == unary_operators[i])
                      {
@@ -1514,7 +1513,7 @@ namespace basick
          {
             f = new FuncDef { name = name, id = funcList.Count }; funcs.Add(name, f); funcList.Add(f);
          }
-         if (f.defined) error("" + name + " is already defined");
+         if (f.defined) error(name + " is already defined");
          f.ret = isFn ? retType : ExpType.Empty;
          // The parameters are read again in this pass, replacing the prescan's copy.
          f.pnames.Clear(); f.ptypes.Clear();
@@ -1691,10 +1690,9 @@ namespace basick
                opcode(Opcodes.IndexCheck, name + "," + index);
                if (index < count - 1)
                {
-                  int t, value = 1;
-                  t = 1;
+                  int value = 1;
                   // Multiplies the sizes of all later dimensions, counting back from the last one.
-                  for (; t < count - index; t++)
+                  for (int t = 1; t < count - index; t++)
                   {
                      value *= lookupsymbolData(name + "%" + (count - t));
                   }
@@ -1723,7 +1721,7 @@ namespace basick
          if (funcs.TryGetValue(name, out FuncDef f))
          {
             if (assignment) error("Function not allowed here");
-            if (f.ret == ExpType.Empty) error("" + name + " is a procedure, it has no value");
+            if (f.ret == ExpType.Empty) error(name + " is a procedure, it has no value");
             callUser(f);
          }
          else
@@ -1907,7 +1905,7 @@ namespace basick
          // Library procedures from Proc.Cls onwards become statements by name; the earlier ids are
          // print and input, which have their own parsing.
          foreach (ProcDef p in Library.ProcList)
-            if ((int)p.Id >= (int)Proc.Cls) // print and input have their own statements
+            if (p.Id >= Proc.Cls) // print and input have their own statements
             {
                // A copy per iteration, so each lambda keeps its own procedure.
                ProcDef proc = p;
