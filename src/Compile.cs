@@ -790,11 +790,11 @@ namespace basick
       private int execute(Image img)
       {
          Instr[] code = img.code;
-         // Numeric variables in var and string variables in par, both indexed by the slots link
+         // Numeric variables in var and string variables in strVar, both indexed by the slots link
          // assigned.
          double[] var = new double[img.numvars.Count];
-         string[] par = new string[img.strvars.Count];
-         for (int i = 0; i < par.Length; i++) par[i] = "";
+         string[] strVar = new string[img.strvars.Count];
+         for (int i = 0; i < strVar.Length; i++) strVar[i] = "";
          // Each array slot is allocated in only one of the two tables, by type; the other table
          // keeps null at that slot.
          double[][] arr = new double[img.arrays.Count][];
@@ -814,7 +814,7 @@ namespace basick
          }
          // only the variables of the def being run are saved on a call and restored on the return
          List<double> varStack = new List<double>();
-         List<string> parStack = new List<string>();
+         List<string> strVarStack = new List<string>();
          // Fixed-size value stack; sp points at the next free cell, so the top value is stack[sp -
          // 1].
          Value[] stack = new Value[STACKSIZE];
@@ -832,7 +832,7 @@ namespace basick
                case Op.PushNum: stack[sp++].n = a.num; break;
                case Op.PushStr: stack[sp++].s = a.str; break;
                case Op.LoadNum: stack[sp++].n = var[a.a]; break;
-               case Op.LoadStr: stack[sp++].s = par[a.a]; break;
+               case Op.LoadStr: stack[sp++].s = strVar[a.a]; break;
                // A variable's address is its slot number, always >= 0, which is how the stores
                // tell it from an encoded element address.
                case Op.AddrVar: stack[sp++].n = a.a; break;
@@ -866,7 +866,7 @@ namespace basick
                {
                   string sv = stack[--sp].s;
                   double idx = stack[--sp].n;
-                  if (idx >= 0) par[(int)idx] = sv;
+                  if (idx >= 0) strVar[(int)idx] = sv;
                   else unchecked { long n = -(long)idx - 1; strArr[(int)(n >> 24)][(int)(n & 0x00ffffff)] = sv; }
                   break;
                }
@@ -884,7 +884,7 @@ namespace basick
                {
                   string sv = stack[--sp].s;
                   double idx = stack[--sp].n;
-                  if (idx >= 0) par[(int)idx] += sv;
+                  if (idx >= 0) strVar[(int)idx] += sv;
                   else unchecked { long n = -(long)idx - 1; strArr[(int)(n >> 24)][(int)(n & 0x00ffffff)] += sv; }
                   break;
                }
@@ -934,18 +934,18 @@ namespace basick
                   // saves the local variables of the def, they are restored on its return
                   FuncInfo u = img.funcs[a.a];
                   foreach (int n in u.numLocals) varStack.Add(var[n]);
-                  foreach (int n in u.strLocals) parStack.Add(par[n]);
+                  foreach (int n in u.strLocals) strVarStack.Add(strVar[n]);
                   // Locals and parameters are reset after being saved, so a non-parameter local
                   // starts at 0 or "" on every call, recursion included.
                   foreach (int n in u.numLocals) var[n] = 0;
-                  foreach (int n in u.strLocals) par[n] = "";
+                  foreach (int n in u.strLocals) strVar[n] = "";
                   // The arguments were pushed left to right, so after dropping sp by their count,
                   // stack[sp + i] holds parameter i. Example: f(1, 2) leaves ..., 1, 2 on the
                   // stack; with sp reduced by 2, parameter 0 gets 1 and parameter 1 gets 2.
                   sp -= u.paramSlot.Length;
                   for (int i = 0; i < u.paramSlot.Length; i++)
                   {
-                     if (u.paramStr[i]) par[u.paramSlot[i]] = stack[sp + i].s; else var[u.paramSlot[i]] = stack[sp + i].n;
+                     if (u.paramStr[i]) strVar[u.paramSlot[i]] = stack[sp + i].s; else var[u.paramSlot[i]] = stack[sp + i].n;
                   }
                   RT.PushRet(ip + 1);
                   ip = u.entry - 1;
@@ -957,7 +957,7 @@ namespace basick
                   // The saves were pushed in list order, so they come back in reverse. Strings and
                   // numbers have separate stacks, and a return value on the value stack is not
                   // touched.
-                  for (int i = u.strLocals.Length - 1; i >= 0; i--) { par[u.strLocals[i]] = parStack[parStack.Count - 1]; parStack.RemoveAt(parStack.Count - 1); }
+                  for (int i = u.strLocals.Length - 1; i >= 0; i--) { strVar[u.strLocals[i]] = strVarStack[strVarStack.Count - 1]; strVarStack.RemoveAt(strVarStack.Count - 1); }
                   for (int i = u.numLocals.Length - 1; i >= 0; i--) { var[u.numLocals[i]] = varStack[varStack.Count - 1]; varStack.RemoveAt(varStack.Count - 1); }
                   ip = RT.PopRet() - 1;
                   break;
@@ -965,7 +965,7 @@ namespace basick
                case Op.Pop: sp--; break;
                case Op.AddNum: var[a.a] += a.num; break;
                case Op.PopNum: var[a.a] = stack[--sp].n; break;
-               case Op.PopStr: par[a.a] = stack[--sp].s; break;
+               case Op.PopStr: strVar[a.a] = stack[--sp].s; break;
                // Exit ends the interpreter loop, and its code becomes Run's return value.
                case Op.Exit: return a.a;
                case Op.CallFn:
@@ -1145,10 +1145,10 @@ namespace basick
       /// </summary>
       private int exprLine = -1;
       private string[] unary_operators = { "~", "+", "-" };
-      public int Run(string program, int para, string[] argv, int used, bool compile, string outfile)
+      public int Run(string program, int flags, string[] argv, int used, bool compile, string outfile)
       {
-         // Bit 2 of para echoes the source before it is compiled.
-         if ((para & 2) == 2)
+         // Bit 2 of flags echoes the source before it is compiled.
+         if ((flags & 2) == 2)
          {
             Console.WriteLine(program);
          }
@@ -1174,16 +1174,16 @@ namespace basick
          // Math.Max keeps the args$ size from going negative when used exceeds argv.Length.
          Image img = link(Math.Max(0, argv.Length - used));
          if (optFlags != OptFlags.None) new Optimizer(img, optFlags).Run();
-         // Bit 1 of para prints the image listing instead of running it; when compiling, the same
+         // Bit 1 of flags prints the image listing instead of running it; when compiling, the same
          // bit asks emitExe for the IL listing.
-         if ((para & 1) == 1 && !compile)
+         if ((flags & 1) == 1 && !compile)
          {
             listing(img);
             return 0;
          }
          if (compile)
          {
-            emitExe(img, outfile, (para & 1) == 1);
+            emitExe(img, outfile, (flags & 1) == 1);
             return 0;
          }
          // Returns the program's exit code from its Exit instruction.

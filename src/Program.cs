@@ -50,7 +50,7 @@ namespace basick
             Console.OutputEncoding = System.Text.Encoding.GetEncoding(437);
 
             string prg = "";
-            string exe = null;
+            string programFile = null;
             bool compile = false;
             string outFile = null;
             // Bits: 1 for -s, 2 for -p, 4 for -v-.
@@ -103,7 +103,7 @@ namespace basick
                     {
                         prg = File.ReadAllText(src);
                         // Kept so the default .exe name can be derived from it.
-                        exe = src;
+                        programFile = src;
                     }
                     catch (Exception e)
                     {
@@ -136,8 +136,8 @@ namespace basick
             if (compile && outFile == null)
             {
                 // e.g. demo.bsk gives demo.exe.
-                if (exe != null)
-                    outFile = Path.ChangeExtension(exe, ".exe");
+                if (programFile != null)
+                    outFile = Path.ChangeExtension(programFile, ".exe");
                 else if ((flags & 1) == 0)
                 {
                     // With -i there is no file to name the output after; -s alone is allowed, in
