@@ -92,8 +92,8 @@ namespace basick
         /// -1 marks not yet declared, so either must be checked for a negative value before use as
         /// an index.
         /// </summary>
-        public int argcSlot = -1;       // lazily declared $ARGC
-        public int argsArray = -1;      // lazily declared $ARGS(0)
+        public int argcSlot = -1;       // slot of argc
+        public int argsArray = -1;      // slot of args$
     }
 
     /// <summary>One entry in the function table the compiler resolves names against.</summary>
